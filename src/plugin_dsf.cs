@@ -583,7 +583,7 @@ namespace plugins
         public void BeltaroEnviarLoteRpsSincrono(BeltaroEnviarLoteRpsEnvio envio, string url, X509Certificate2 certificado, int tentativas, int intervalo, ref string resposta)
         {
             Log.WriteLine("plugin_dsf BeltaroEnviarLoteRpsSincrono " + VERSAO);
-             Rotinas.OperacaoNaoImplementada("EnviarLoteRpsSincrono");
+             resposta = Rotinas.OperacaoNaoImplementada("EnviarLoteRpsSincrono");
         }
 
         private String ConsultarSituacaoLoteRps(BeltaroConsultarLoteRpsEnvio envio, string url, X509Certificate2 certificado)
