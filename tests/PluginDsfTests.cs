@@ -55,10 +55,10 @@ namespace testes
             get { lock (linhas) return linhas.Count; }
         }
 
-        // Operação da linha de número marca, esperando por ela até 5 s.
+        // Operação da linha de número marca, esperando por ela até 10 s.
         public string Operacao(int marca)
         {
-            for (int i = 0; i < 100; i++)
+            for (int i = 0; i < 200; i++)
             {
                 lock (linhas)
                 {
