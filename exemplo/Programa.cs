@@ -54,21 +54,21 @@ namespace exemplo
                         plugin.BeltaroCancelarNfse(Le<BeltaroCancelarNfseEnvio>(args[1]), url, certificado, ref resposta);
                         break;
                     default:
-                        operacao = "";
-                        break;
+                        return Uso();
                 }
             }
             else
             {
-                operacao = "";
-            }
-            if (operacao == "")
-            {
-                Console.Error.WriteLine("Uso: exemplo.exe Versao | RetornaURLs | EnviarLoteRps | EnviarLoteRpsSincrono | ConsultarLoteRps | ConsultarNfseRps | ConsultarNfse | CancelarNfse requisicao.xml url [certificado.pfx senha]");
-                return 1;
+                return Uso();
             }
             Console.WriteLine(resposta);
             return 0;
+        }
+
+        private static int Uso()
+        {
+            Console.Error.WriteLine("Uso: exemplo.exe Versao | RetornaURLs | EnviarLoteRps | EnviarLoteRpsSincrono | ConsultarLoteRps | ConsultarNfseRps | ConsultarNfse | CancelarNfse requisicao.xml url [certificado.pfx senha]");
+            return 1;
         }
 
         private static T Le<T>(string arquivo)

@@ -164,10 +164,10 @@ namespace stub_dsf
             string erro = ConfereAssinatura(doc);
             string numero = Texto(doc, "NumeroNota");
             Nota nota;
-            if (erro == null && (!notas.TryGetValue(numero, out nota) || nota.CodigoVerificacao != Texto(doc, "CodigoVerificacao")))
+            notas.TryGetValue(numero, out nota);
+            if (erro == null && (nota == null || nota.CodigoVerificacao != Texto(doc, "CodigoVerificacao")))
                 erro = Mensagem("Erro", "105", "NFSe " + numero + " nao encontrada para o codigo de verificacao informado");
             if (erro != null) return Retorno("RetornoCancelamentoNFSe", false, "", "<Erros>" + erro + "</Erros>");
-            nota = notas[numero];
             if (nota.Cancelada)
                 return Retorno("RetornoCancelamentoNFSe", false, "", "<Alertas>" + Mensagem("Alerta", "206", "NFSe ja cancelada") + "</Alertas>");
             nota.Cancelada = true;
