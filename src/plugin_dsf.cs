@@ -7,6 +7,8 @@ using System.Collections;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Net.Security;
+using System.Security;
+using System.Text.RegularExpressions;
 using nfsetipos;
 using proxy_dsf;
 using nfse_dsf;
@@ -59,7 +61,7 @@ namespace plugins
             catch (Exception e)
             {     
                 Log.WriteLine("Erro ao converter o envio do plugin: " + e.ToString());
-                resposta = "<EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro na conversão do XML</Mensagem><Correcao>" + e.Message + "</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
+                resposta = "<EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Erro na conversão do XML</Mensagem><Correcao>" + SecurityElement.Escape(e.Message) + "</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
                 return;
             }
             
@@ -88,13 +90,13 @@ namespace plugins
                        .Replace(" xmlns=\"\"", "")
                        .Replace("<?xml version=\"1.0\"?>", "<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
                        
-            // These fields are forced into the text when the serializer omitted them, because the
+            // These fields are forced into each RPS whose serialization omitted them, because the
             // city schema requires them. Each insertion depends on its anchor tag being present,
             // and the TelefoneTomador insertion also depends on the DDDTomador insertion before
             // it.
             if (!XMLEnvio.Contains("<transacao>"))XMLEnvio = XMLEnvio.Replace("</RazaoSocialRemetente>","</RazaoSocialRemetente>\n    <transacao>true</transacao>");
-            if (!XMLEnvio.Contains("DDDTomador"))XMLEnvio = XMLEnvio.Replace("</TelefonePrestador>","</TelefonePrestador>\n      <DDDTomador></DDDTomador>");
-            if (!XMLEnvio.Contains("TelefoneTomador"))XMLEnvio = XMLEnvio.Replace("</DDDTomador>","</DDDTomador>\n      <TelefoneTomador></TelefoneTomador>");                   
+            XMLEnvio = Regex.Replace(XMLEnvio, "</TelefonePrestador>(?!\\s*<DDDTomador)", "</TelefonePrestador>\n      <DDDTomador></DDDTomador>");
+            XMLEnvio = Regex.Replace(XMLEnvio, "</DDDTomador>(?!\\s*<TelefoneTomador)", "</DDDTomador>\n      <TelefoneTomador></TelefoneTomador>");                   
             Log.WriteLine("ENVIO convertido\r\n" + XMLEnvio);
             // construindo XMLEnvio: fim
             
@@ -182,7 +184,6 @@ namespace plugins
             
             else
             {
-                pDoc.LoadXml(r);
                 XmlDocument XmlMensagem = new XmlDocument();
                 
                 //Coleta do XML retornado pela Prefeitura
@@ -193,6 +194,7 @@ namespace plugins
                 
                 try
                 {
+                    pDoc.LoadXml(r);
                     XmlMensagem.LoadXml(r);
                     xnNumeroLote = XmlMensagem.GetElementsByTagName("NumeroLote", "*");	
                     xnSuceso = XmlMensagem.GetElementsByTagName("Sucesso", "*");
@@ -254,7 +256,7 @@ namespace plugins
                 } catch (Exception e)
                 {                
                     Log.WriteLine("Nota com erro 2: catch: " + e.Message);
-                    resposta = "<EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Verficiar Log do integrador para identificar erro</Mensagem><Correcao>" + e.Message + "</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
+                    resposta = "<EnviarLoteRpsResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\"><ListaMensagemRetorno><MensagemRetorno><Codigo>E99</Codigo><Mensagem>Verficiar Log do integrador para identificar erro</Mensagem><Correcao>" + SecurityElement.Escape(e.Message) + "</Correcao></MensagemRetorno></ListaMensagemRetorno></EnviarLoteRpsResposta>";
                 }
             }
         }
@@ -314,24 +316,23 @@ namespace plugins
             	{
                 	Log.WriteLine("Tentativa de acerto do ERRO: " + e2);
                 	// Attempts a repair only for a failure response whose Descricao element was
-                	// cut off. It closes the open tags and parses again. Any other parse failure
-                	// leaves rDoc empty, and execution continues.
+                	// cut off. It closes the open tags and parses again. Any parse failure left
+                	// answers E98.
                 	if(r.Contains("<Sucesso>false")&&r.Contains("<Descricao>")&&!r.Contains("</Descricao>"))
                 	{
                 		// completa as tags não fechadas da resposta truncada
                 		r = r + "</Descricao></Erro></Erros></ns1:RetornoConsultaLote>";
                 		Log.WriteLine("RESPOSTA corrigida \r\n" + r);
-
-                		try 
-                		{
-               				rDoc.LoadXml(r);
-            			} catch (Exception)
-            			{
-                            Log.WriteLine("ERRO: " + e2);
-	                        resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n<Situacao>3</Situacao>\n<ListaMensagemRetorno>\n<MensagemRetorno>\n<Codigo>E98</Codigo>\n<Mensagem>XML mão formado retornado pela prefeitura</Mensagem>\n</MensagemRetorno>\n</ListaMensagemRetorno>\n</ConsultarLoteRpsResposta>";
-	                        return;
-            			}
-                	} 
+                	}
+                	try 
+                	{
+                		rDoc.LoadXml(r);
+                	} catch (Exception)
+                	{
+                		Log.WriteLine("ERRO: " + e2);
+                		resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<ConsultarLoteRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n<Situacao>3</Situacao>\n<ListaMensagemRetorno>\n<MensagemRetorno>\n<Codigo>E98</Codigo>\n<Mensagem>XML mão formado retornado pela prefeitura</Mensagem>\n</MensagemRetorno>\n</ListaMensagemRetorno>\n</ConsultarLoteRpsResposta>";
+                		return;
+                	}
             	}	
 
             XmlNodeList xnErrosLoteRps = rDoc.GetElementsByTagName("Erros", "*");
@@ -379,16 +380,20 @@ namespace plugins
                 
                 //Salva o protocolo pela serie e numero do RPS, para nova consulta da NFS-e pelo RPS.
                 string chavedsf = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item+"."+envio.ConsultarLoteRpsEnvio.Protocolo;
-                // Requires the protocol file written at send time. If it is missing, the
-                // constructor throws out of this method. The reader is also not closed.
-                StreamReader sr = new StreamReader(CaminhoLote(chavedsf));
-                string serieDsf = sr.ReadLine();
-                string rpsDsf = sr.ReadLine();
-                string chavedsfSemSucesso = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item+"."+serieDsf+"."+rpsDsf+".semsucesso";             
-                // Stores the protocol number under cnpj.serie.rps.semsucesso.
-                // BeltaroConsultarNfseRps then re-queries the lote instead of reading a cached
-                // NFS-e.
-                GravaRetornoConsulta(envio.ConsultarLoteRpsEnvio.Protocolo, chavedsfSemSucesso);
+                // Needs the protocol file written at send time; a lote that this plug-in did not
+                // send has none, and then no marker is written.
+                if (File.Exists(CaminhoLote(chavedsf)))
+                {
+                    StreamReader sr = new StreamReader(CaminhoLote(chavedsf));
+                    string serieDsf = sr.ReadLine();
+                    string rpsDsf = sr.ReadLine();
+                    sr.Close();
+                    string chavedsfSemSucesso = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item+"."+serieDsf+"."+rpsDsf+".semsucesso";             
+                    // Stores the protocol number under cnpj.serie.rps.semsucesso.
+                    // BeltaroConsultarNfseRps then re-queries the lote instead of reading a cached
+                    // NFS-e.
+                    GravaRetornoConsulta(envio.ConsultarLoteRpsEnvio.Protocolo, chavedsfSemSucesso);
+                }
             }
             else
             {
@@ -529,7 +534,16 @@ namespace plugins
                 // Trata o XML de saída do método 
                 sXmlPrefeitura = r;
         	    XmlDocument pDoc2 = new XmlDocument();
-                pDoc2.LoadXml(r);
+                try
+                {
+                    pDoc2.LoadXml(r);
+                }
+                catch (Exception e)
+                {
+                    Log.WriteLine("ERRO: " + e);
+                    resposta = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<CancelarNfseResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n<ListaMensagemRetorno>\n<MensagemRetorno>\n<Codigo>E98</Codigo>\n<Mensagem>XML mal formado retornado pela prefeitura</Mensagem>\n<Correcao>Verficar erro encontrado!</Correcao>\n</MensagemRetorno>\n</ListaMensagemRetorno>\n</CancelarNfseResposta>";
+                    return;
+                }
                 
                 //Coleta do XML retornado pela Prefeitura
                 XmlNodeList xnErrosLoteRps = pDoc2.GetElementsByTagName("Erros", "*");
@@ -540,9 +554,9 @@ namespace plugins
                 XmlNodeList xnData = pDoc2.GetElementsByTagName("DataEnvioLote", "*");
                 string msgErros = "";
         	    string msgAlertas = "";
-                // Throws if the response has no Sucesso element. Any value other than "false" is
-                // treated as success.
-                if(xnSuceso[0].InnerText.ToLower().Equals("false")) 
+                // A response without Sucesso is treated as not successful. Any other value than
+                // "false" is treated as success.
+                if(xnSuceso.Count == 0 || xnSuceso[0].InnerText.ToLower().Equals("false")) 
                 {         
                     if (xnAlertaLoteRps != null && xnAlertaLoteRps.Count > 0)
                     {
@@ -679,7 +693,7 @@ namespace plugins
                     }
 
                     msgRetorno = msgRetorno +
-                        "<MensagemRetorno>\n<Codigo>"+xmlCodigo+"</Codigo>\n<Mensagem>"+xmlMensagem+"</Mensagem>\n<Correcao>"+xmlCorrecao+"</Correcao>\n</MensagemRetorno>\n";            
+                        "<MensagemRetorno>\n<Codigo>"+SecurityElement.Escape(xmlCodigo)+"</Codigo>\n<Mensagem>"+SecurityElement.Escape(xmlMensagem)+"</Mensagem>\n<Correcao>"+xmlCorrecao+"</Correcao>\n</MensagemRetorno>\n";            
                 }
             }
         }
@@ -864,9 +878,8 @@ namespace plugins
                     }
                 cnpjConfigurador_DataEmissaoNFSeSubstituida = FunGenericas.BuscaComplementosConfigurador(orig.LoteRps.CpfCnpj.Item, "enviaDataEmissaoNFSeSubstituida");
                 // When "enviaDataEmissaoNFSeSubstituida" is "sim", the date is truncated to
-                // yyyy-MM-dd. If the stored file was not found, Substring(0,10) on the empty date
-                // throws and aborts the conversion.
-                if(cnpjConfigurador_DataEmissaoNFSeSubstituida == "sim") dest_RPS[i].DataEmissaoNFSeSubstituida = pgDataEmissao.Substring(0,10);
+                // yyyy-MM-dd. If the stored file was not found, there is no date to send.
+                if(cnpjConfigurador_DataEmissaoNFSeSubstituida == "sim" && pgDataEmissao.Length >= 10) dest_RPS[i].DataEmissaoNFSeSubstituida = pgDataEmissao.Substring(0,10);
 
                     dest_RPS[i].NumeroNFSeSubstituida = Convert.ToInt32(NumeroNota);
                     dest_RPS[i].NumeroNFSeSubstituidaSpecified = true;
@@ -1117,10 +1130,10 @@ namespace plugins
                     }
 
                     String cnpjNaoEnviaIMTomador = FunGenericas.BuscaComplementosConfigurador(envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item,"naoEnviaIMTomador").Trim().ToLower();
-                    if (cnpjNaoEnviaIMTomador.Equals("sim"))
+                    if (cnpjNaoEnviaIMTomador.Equals("sim") && tomadorLin.Endereco != null)
                     {
-                        // When "naoEnviaIMTomador" is "sim", Endereco is dereferenced without a
-                        // null check. A tomador without an address throws here.
+                        // When "naoEnviaIMTomador" is "sim", the IM of a tomador from another city
+                        // is cleared. A tomador without an address has no IM to clear.
                         int codIbgeMunTomador = tomadorLin.Endereco.CodigoMunicipio;
                         if(codIbgeMunTomador != IbgeCidPrestador)
                         {
@@ -1128,8 +1141,7 @@ namespace plugins
                         }
                     }
 
-                    // RazaoSocial is dereferenced unchecked. A null value throws.
-                    if (!tomadorLin.RazaoSocial.Trim().Equals(""))
+                    if (tomadorLin.RazaoSocial != null && !tomadorLin.RazaoSocial.Trim().Equals(""))
                         dest_RPS[i].RazaoSocialTomador = tomadorLin.RazaoSocial.Trim();
                     
                     if (tomadorLin.Endereco != null)
@@ -1309,7 +1321,7 @@ namespace plugins
             saida = saida.Replace("\n", "");
             return "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<"+
                 operacao +"Resposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n<ListaMensagemRetorno>\n<MensagemRetorno>\n<Codigo>99</Codigo>\n<Mensagem>" +
-                saida + "</Mensagem>\n<Correcao>Verificar dados enviados no XML</Correcao>\n</MensagemRetorno>\n</ListaMensagemRetorno>\n</"+operacao+"Resposta>";
+                SecurityElement.Escape(saida) + "</Mensagem>\n<Correcao>Verificar dados enviados no XML</Correcao>\n</MensagemRetorno>\n</ListaMensagemRetorno>\n</"+operacao+"Resposta>";
         }
 
         private string MontaRetCancelamento(BeltaroCancelarNfseEnvio envio)

@@ -88,6 +88,45 @@ namespace testes
         }
     }
 
+    // Uma prefeitura que responde a toda operação com o texto dado: as respostas que o substituto não dá.
+    public class Prefeitura : IDisposable
+    {
+        public readonly string Url = "http://127.0.0.1:" + Stub.PortaLivre() + "/WsNFe2/LoteRps.jws";
+        private readonly HttpListener ouvinte = new HttpListener();
+
+        public Prefeitura(string texto)
+        {
+            ouvinte.Prefixes.Add(Url + "/");
+            ouvinte.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext contexto = ouvinte.GetContext();
+                        XmlDocument envelope = new XmlDocument();
+                        envelope.Load(contexto.Request.InputStream);
+                        string operacao = envelope.GetElementsByTagName("Body", "http://schemas.xmlsoap.org/soap/envelope/")[0].FirstChild.LocalName;
+                        byte[] dados = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><soapenv:Envelope xmlns:soapenv=\"http://schemas.xmlsoap.org/soap/envelope/\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\"><soapenv:Body><ns1:" +
+                            operacao + "Response xmlns:ns1=\"http://proces.wsnfe2.dsfnet.com.br\"><" + operacao + "Return xsi:type=\"xsd:string\">" + System.Security.SecurityElement.Escape(texto) + "</" + operacao + "Return></ns1:" + operacao + "Response></soapenv:Body></soapenv:Envelope>");
+                        contexto.Response.ContentType = "text/xml; charset=utf-8";
+                        contexto.Response.OutputStream.Write(dados, 0, dados.Length);
+                        contexto.Response.Close();
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Dispose()
+        {
+            ouvinte.Close();
+        }
+    }
+
     public class PluginDsfTests : IClassFixture<Stubs>, IDisposable
     {
         private const string CNPJ = "11222333000181";
@@ -300,6 +339,14 @@ namespace testes
             Cancela(nota, stubs.Rapido.Url, certificado);
             Assert.NotNull(Valor(Cancela(nota, stubs.Rapido.Url, certificado), "RetCancelamento"));
             Assert.Contains("NFSe ja cancelada", File.ReadAllText("cancelamento_" + CNPJ + "_" + nota + ".xml"));
+            // Resposta da prefeitura que não é XML, ou sem Sucesso: recusa, nunca RetCancelamento.
+            foreach (string texto in new[] { "Servico indisponivel", "<html><body>Erro interno</body></html>" })
+                using (Prefeitura prefeitura = new Prefeitura(texto))
+                {
+                    string resposta = Cancela(nota, prefeitura.Url, certificado);
+                    Assert.Equal("CancelarNfseResposta", Raiz(resposta));
+                    Assert.Null(Valor(resposta, "RetCancelamento"));
+                }
             // Sem a nota na pasta lotes a prefeitura não é chamada: nada ouve nesta URL.
             string semNota = Cancela("555", "http://127.0.0.1:" + Stub.PortaLivre() + "/WsNFe2/LoteRps.jws", certificado);
             Assert.Equal("99", Valor(semNota, "Codigo"));
@@ -343,10 +390,13 @@ namespace testes
             BeltaroEnviarLoteRpsEnvio semAtividade = Lote();
             Inf(semAtividade, 0).Servico.CodigoTributacaoMunicipio = null;
             Inf(semAtividade, 0).Servico.ItemListaServico = null;
-            // A Correcao leva o texto da exceção como veio, então a resposta é lida como texto.
             foreach (BeltaroEnviarLoteRpsEnvio envio in new[] { numeroInvalido, semAtividade })
-                Assert.Contains("<Codigo>E99</Codigo><Mensagem>Erro na conversão do XML</Mensagem>", Envia(envio, stubs.Rapido, certificado));
-            Assert.Contains("Erro na geração da assinatura", Envia(semAtividade, stubs.Rapido, certificado));
+            {
+                string resposta = Envia(envio, stubs.Rapido, certificado);
+                Assert.Equal("E99", Valor(resposta, "Codigo"));
+                Assert.Equal("Erro na conversão do XML", Valor(resposta, "Mensagem"));
+            }
+            Assert.Contains("Erro na geração da assinatura", Valor(Envia(semAtividade, stubs.Rapido, certificado), "Correcao"));
         }
 
         [Fact]
@@ -360,6 +410,12 @@ namespace testes
             string semAssinatura = Envia(Lote(), stubs.Rapido, null);
             Assert.Null(Valor(semAssinatura, "Protocolo"));
             Assert.Equal("101", Valor(semAssinatura, "Codigo"));
+            using (Prefeitura prefeitura = new Prefeitura("<html><body>Erro interno<br></body></html>"))
+            {
+                string naoXml = "";
+                plugin.BeltaroEnviarLoteRps(Lote(), prefeitura.Url, certificado, ref naoXml);
+                Assert.Equal("E99", Valor(naoXml, "Codigo"));
+            }
             Assert.Empty(Directory.GetFiles("lotes"));
         }
 
@@ -415,6 +471,11 @@ namespace testes
             Assert.Equal(new[] { "1.23" }, Enviado("ValorTotalDeducoes"));
             Assert.Equal(Sha1("00000123456" + "NF   " + "000000000001" + "20261214" + "T NN" + "000000000010001" + "000000000000123" + "0620910000" + "44555666000199"), Enviado("Assinatura")[0]);
             Assert.Equal(Sha1("00000123456" + "NF   " + "000000000002" + "20261214" + "T NN" + "000000000024925" + "000000000000000" + "0620910000" + "00012345678909"), Enviado("Assinatura")[1]);
+            // Um tomador sem telefone num lote em que o outro o tem também leva DDDTomador e TelefoneTomador.
+            Inf(envio, 1).Tomador.Contato = null;
+            Assert.NotNull(Valor(Envia(envio, stubs.Rapido, certificado), "Protocolo"));
+            Assert.Equal(new[] { "019", "" }, Enviado("DDDTomador"));
+            Assert.Equal(new[] { "33334444", "" }, Enviado("TelefoneTomador"));
         }
 
         [Fact]
@@ -480,6 +541,10 @@ namespace testes
             Assert.Equal("ConsultarNfseRpsResposta", Raiz(resposta));
             Assert.Equal(2, Notas(resposta).Length);
             Assert.True(File.Exists(Path.Combine("lotes", CNPJ + ".NF.2")));
+            // Protocolo que a prefeitura não conhece e que este plugin não enviou.
+            string desconhecido = ConsultaLote("12", stubs.Rapido);
+            Assert.Equal("3", Valor(desconhecido, "Situacao"));
+            Assert.Equal("104", Valor(desconhecido, "Codigo"));
         }
     }
 }
