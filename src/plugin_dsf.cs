@@ -266,17 +266,17 @@ namespace plugins
             Log.WriteLine("plugin_dsf BeltaroConsultarLoteRps " + VERSAO);
 
     		string codMunicipio = "";
-			string codSIAPI = "";
+			string codSIAFI = "";
 			codMunicipio = FunGenericas.BuscaComplementosConfigurador(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, "CodigoIBGE_Prestador");
 			Log.WriteLine("codMunicipio:"+ codMunicipio);
 			if(!codMunicipio.Trim().Equals(""))
-				codSIAPI = Municipio.Pesquisa(Convert.ToInt32(codMunicipio));
-			Log.WriteLine("codSIAPI:"+ codSIAPI);
+				codSIAFI = Municipio.Pesquisa(Convert.ToInt32(codMunicipio));
+			Log.WriteLine("codSIAFI:"+ codSIAFI);
             // gera o texto de envio
             string XMLEnvio =
             "<ns1:ReqConsultaLote xmlns:ns1=\"http://localhost:8080/WsNFe2/lote\" xmlns:tipos=\"http://localhost:8080/WsNFe2/tp\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:schemaLocation=\"http://localhost:8080/WsNFe2/lote http://localhost:8080/WsNFe2/xsd/ReqConsultaLote.xsd\">\n" +
              "<Cabecalho>\n" +
-              "<CodCidade>"+codSIAPI+"</CodCidade>\n" +
+              "<CodCidade>"+codSIAFI+"</CodCidade>\n" +
               "<CPFCNPJRemetente>"+cnpj_Remetente(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item)+"</CPFCNPJRemetente>\n" +
               "<Versao>1</Versao>\n" +
               "<NumeroLote>"+envio.ConsultarLoteRpsEnvio.Protocolo+"</NumeroLote>\n" +
@@ -415,15 +415,15 @@ namespace plugins
                     {
                         // utilizado para pesquisa do arquivo de envio 
                         sNumeroNota = xnNfse["NumeroNFe"].InnerText;
-                        string serroRPS =  "";
+                        string serieRPS =  "";
                         string nroRPS = "";
-                        string compNfse = MontaCompNfse(xnNfse, ref serroRPS, ref nroRPS);
+                        string compNfse = MontaCompNfse(xnNfse, ref serieRPS, ref nroRPS);
                         respfinal = respfinal + compNfse;
                         string respostaConsultaNFSe2 = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n" + compNfse + "\n</ConsultarNfseRpsResposta>";
                         // Each NFS-e is cached twice: by cnpj.serie.rps for RPS lookups, and by
                         // cnpj.numeroNFe for number lookups and for cancellation, which reads
                         // CodigoVerificacao from that file.
-                        string chavedsf = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + serroRPS + "." + nroRPS;	                
+                        string chavedsf = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + serieRPS + "." + nroRPS;	                
                         GravaRetornoConsulta(respostaConsultaNFSe2, chavedsf);
                         
                         chavedsf = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "."+sNumeroNota;
@@ -442,13 +442,13 @@ namespace plugins
             // to every RPS.
             string chavedsf = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "."+tpSerieRPS.NF+"."+envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero.Trim();
             string chavedsfSemSucesso = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item + "."+tpSerieRPS.NF+"."+envio.ConsultarNfseRpsEnvio.IdentificacaoRps.Numero.Trim()+".semsucesso";            
-            string chavedsfSemSucessoExiste = "";
+            string protocoloSemSucesso = "";
             // A pending ".semsucesso" marker takes priority over the cached result. Its content,
             // the protocol, drives a fresh lote query through a minimal request.
             // InscricaoMunicipal is filled with the CPF/CNPJ.
             if (File.Exists(CaminhoLote(chavedsfSemSucesso)))
             {                
-                chavedsfSemSucessoExiste = retornaConsultaSemSucesso(chavedsfSemSucesso, "ConsultarNfseRps");
+                protocoloSemSucesso = retornaConsultaSemSucesso(chavedsfSemSucesso, "ConsultarNfseRps");
                 BeltaroConsultarLoteRpsEnvio ws_envio = new BeltaroConsultarLoteRpsEnvio();
                 ws_envio.ConsultarLoteRpsEnvio = new global::nfsetipos.ConsultarLoteRpsEnvio();
                 ws_envio.ConsultarLoteRpsEnvio.Prestador = new global::nfsetipos.tcIdentificacaoPrestador();
@@ -456,7 +456,7 @@ namespace plugins
                 ws_envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item;
                 ws_envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.ItemElementName;
                 ws_envio.ConsultarLoteRpsEnvio.Prestador.InscricaoMunicipal = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item;
-                ws_envio.ConsultarLoteRpsEnvio.Protocolo = chavedsfSemSucessoExiste;
+                ws_envio.ConsultarLoteRpsEnvio.Protocolo = protocoloSemSucesso;
                 BeltaroConsultarLoteRps(ws_envio, url, certificado, ref resposta);
             } 
             else
@@ -847,7 +847,7 @@ namespace plugins
                     // (cnpj.NF.numero). The NFS-e number and date of the replaced RPS come from
                     // that stored response.
                     String sChaveSubstituida = envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item + "."+tpSerieRPS.NF+"."+RPSlin.RpsSubstituido.Numero;
-                    string chaveSubstituida = "";                   
+                    string conteudoSubstituida = "";                   
                     string NumeroNota = "";
                     string diretorio = "lotes";
                     string pgDataEmissao = "";
@@ -861,10 +861,10 @@ namespace plugins
                     try
                     {
                         StreamReader sr = new StreamReader(CaminhoLote(sChaveSubstituida));
-                        chaveSubstituida = sr.ReadToEnd();
+                        conteudoSubstituida = sr.ReadToEnd();
                         sr.Close();
                         XmlDocument XMLSubstituida = new XmlDocument();
-                        XMLSubstituida.LoadXml(chaveSubstituida);
+                        XMLSubstituida.LoadXml(conteudoSubstituida);
                         
                         XmlNodeList xnNumeroNota = XMLSubstituida.GetElementsByTagName("Numero", "*");
                         XmlNodeList xnDataEmissao = XMLSubstituida.GetElementsByTagName("DataEmissao", "*");
@@ -1214,15 +1214,15 @@ namespace plugins
             else
             {
 				string codMunicipio = "";
-				string codSIAPI = "";
+				string codSIAFI = "";
 				string JustificativaCancelamento = "Cancelamento de NFS-e";
 				
 				codMunicipio = FunGenericas.BuscaComplementosConfigurador(orig.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item, "CodigoIBGE_Prestador");
 				if(!codMunicipio.Trim().Equals(""))
-					codSIAPI = Municipio.Pesquisa(Convert.ToInt32(codMunicipio));
+					codSIAFI = Municipio.Pesquisa(Convert.ToInt32(codMunicipio));
 			
 				// This municipality code gets a different cancellation justification.
-				if(codSIAPI.Equals("6291"))
+				if(codSIAFI.Equals("6291"))
 				{
 					JustificativaCancelamento = "CPF ou CNPJ do Tomador do Servico Incorreto";
 				}
