@@ -65,7 +65,6 @@ namespace plugins
                 return;
             }
             
-            string stringAssinatura = "\n<Assinatura>" + AssinaturaTags + "</Assinatura>";
             // SERIALIZA A ENTRADA
             // construindo XMLEnvio: inicio 
             Stream Dados = new MemoryStream(512000);
@@ -450,9 +449,9 @@ namespace plugins
             {                
                 protocoloSemSucesso = retornaConsultaSemSucesso(chavedsfSemSucesso, "ConsultarNfseRps");
                 BeltaroConsultarLoteRpsEnvio ws_envio = new BeltaroConsultarLoteRpsEnvio();
-                ws_envio.ConsultarLoteRpsEnvio = new global::nfsetipos.ConsultarLoteRpsEnvio();
-                ws_envio.ConsultarLoteRpsEnvio.Prestador = new global::nfsetipos.tcIdentificacaoPrestador();
-                ws_envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj = new global::nfsetipos.tcCpfCnpj();
+                ws_envio.ConsultarLoteRpsEnvio = new ConsultarLoteRpsEnvio();
+                ws_envio.ConsultarLoteRpsEnvio.Prestador = new tcIdentificacaoPrestador();
+                ws_envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj = new tcCpfCnpj();
                 ws_envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item;
                 ws_envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.ItemElementName;
                 ws_envio.ConsultarLoteRpsEnvio.Prestador.InscricaoMunicipal = envio.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item;
@@ -851,10 +850,6 @@ namespace plugins
                     string NumeroNota = "";
                     string diretorio = "lotes";
                     string pgDataEmissao = "";
-                    if (!Directory.Exists(diretorio))
-                    {
-                        diretorio = "lotes";
-                    }
                     Log.WriteLine("Chave = " + sChaveSubstituida);
                     Log.WriteLine("Diretorio = " + diretorio);
                     Log.WriteLine("Diretorio Completo = " + diretorio + "\\" + sChaveSubstituida);
@@ -976,21 +971,21 @@ namespace plugins
                 if (valoresOrig.ValorIss == 0 && dest_RPS[i].TipoRecolhimento == 0 && valoresOrig.Aliquota == 0)
                     dest_RPS[i].Tributacao = tpTributacao.C;   
 
-                dest_RPS[i].ValorPIS = Convert.ToDecimal((valoresOrig.ValorPis).ToString("n2"));
+                dest_RPS[i].ValorPIS = Convert.ToDecimal(valoresOrig.ValorPis.ToString("n2"));
                 dest_RPS[i].ValorCOFINS = Convert.ToDecimal(valoresOrig.ValorCofins.ToString("n2"));
                 dest_RPS[i].ValorCSLL = Convert.ToDecimal(valoresOrig.ValorCsll.ToString("n2"));
                 dest_RPS[i].ValorINSS = Convert.ToDecimal(valoresOrig.ValorInss.ToString("n2"));
                 dest_RPS[i].ValorIR = Convert.ToDecimal(valoresOrig.ValorIr.ToString("n2"));
 
-                dest_RPS[i].AliquotaPIS = FunGenericas.calculaAliquota((valoresOrig.ValorServicos), valoresOrig.ValorPis);
+                dest_RPS[i].AliquotaPIS = FunGenericas.calculaAliquota(valoresOrig.ValorServicos, valoresOrig.ValorPis);
 
-                dest_RPS[i].AliquotaCOFINS = FunGenericas.calculaAliquota((valoresOrig.ValorServicos), valoresOrig.ValorCofins);
+                dest_RPS[i].AliquotaCOFINS = FunGenericas.calculaAliquota(valoresOrig.ValorServicos, valoresOrig.ValorCofins);
 
-                dest_RPS[i].AliquotaCSLL = FunGenericas.calculaAliquota((valoresOrig.ValorServicos), valoresOrig.ValorCsll);;
+                dest_RPS[i].AliquotaCSLL = FunGenericas.calculaAliquota(valoresOrig.ValorServicos, valoresOrig.ValorCsll);
 
-                dest_RPS[i].AliquotaINSS = FunGenericas.calculaAliquota((valoresOrig.ValorServicos), valoresOrig.ValorInss);
+                dest_RPS[i].AliquotaINSS = FunGenericas.calculaAliquota(valoresOrig.ValorServicos, valoresOrig.ValorInss);
 
-                dest_RPS[i].AliquotaIR = FunGenericas.calculaAliquota((valoresOrig.ValorServicos), valoresOrig.ValorIr);
+                dest_RPS[i].AliquotaIR = FunGenericas.calculaAliquota(valoresOrig.ValorServicos, valoresOrig.ValorIr);
                 
                 if (FunGenericas.BuscaComplementosConfigurador(envio.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item, "enviaDescricao") == "nao")                
                     Log.WriteLine("Não envia descrição.");                
@@ -1111,7 +1106,7 @@ namespace plugins
                 }
                 if (DeclaracaoPrestacaoServicoLin.Tomador != null)
                 {
-                    tcDadosTomador tomadorLin = DeclaracaoPrestacaoServicoLin.Tomador;;
+                    tcDadosTomador tomadorLin = DeclaracaoPrestacaoServicoLin.Tomador;
                     if (tomadorLin.IdentificacaoTomador != null)
                     {
                         if (tomadorLin.IdentificacaoTomador.CpfCnpj != null)
@@ -1164,8 +1159,7 @@ namespace plugins
                         dest_RPS[i].CidadeTomadorDescricao = envio.ComplementoRps[i].NomeMunicipioTomador;
                         if (tomadorLin.Endereco.Cep != null)
                         {
-                            string xtemp = tomadorLin.Endereco.Cep.ToString();
-                            dest_RPS[i].CEPTomador = xtemp.Replace("(", "").Replace(")", "").Replace("-", "");
+                            dest_RPS[i].CEPTomador = tomadorLin.Endereco.Cep.Replace("(", "").Replace(")", "").Replace("-", "");
                         }
                     }
                     if (tomadorLin.Contato != null)
@@ -1253,7 +1247,6 @@ namespace plugins
             ListaMensagemRetorno dest, ref sbyte piSituacao)
         {
             XmlDocument xDoc = new XmlDocument();
-            xDoc = new XmlDocument();
             xDoc.LoadXml(psXmlResp);
             XmlNodeList xnErrosLoteRps = xDoc.GetElementsByTagName("MensagemRetorno", "*");
             dest.MensagemRetorno = new tcMensagemRetorno[xnErrosLoteRps.Count];
@@ -1409,18 +1402,18 @@ namespace plugins
                 // (15), deductions total (15), activity code padded to 10 digits, and tomador
                 // CPF/CNPJ padded to 14 digits. Changing any width, the order or the enum text
                 // changes the hash.
-                String str2 = rps.InscricaoMunicipalPrestador.ToString().PadLeft(11, '0') + 
+                String str2 = rps.InscricaoMunicipalPrestador.PadLeft(11, '0') + 
                     rps.SerieRPS.ToString().PadRight(5, ' ') +
                     rps.NumeroRPS.ToString("000000000000") +
                     rps.DataEmissaoRPS.ToString("yyyyMMdd") + 
-                    (rps.Tributacao) +
+                    rps.Tributacao +
                     " " +//Situação LOTE
                     rps.SituacaoRPS + 
                     strCanceladaRPS +
                     strTotalServicoRPS +
                     strTotalDeducoesRPS +
-                    rps.CodigoAtividade.ToString().PadLeft(10, '0') +
-                    rps.CPFCNPJTomador.ToString().PadLeft(14, '0');
+                    rps.CodigoAtividade.PadLeft(10, '0') +
+                    rps.CPFCNPJTomador.PadLeft(14, '0');
                 
                 
                 Log.WriteLine("Dados para Assinatura:" + str2);
