@@ -140,7 +140,6 @@ namespace nfse_dsf
         C,
     }
 
-    // A deve ser o primeiro valor: o plugin compara TipoRecolhimento com 0.
     public enum tpTipoRecolhimento
     {
         A,

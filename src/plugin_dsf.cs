@@ -951,7 +951,7 @@ namespace plugins
                 dest_RPS[i].Operacao = tpOperacao.A;
                 // Decision order for Tributação: T when there is no ISS and the tax is not
                 // withheld; otherwise T for the same municipality and E for a different one. After
-                // that, optante 1 overrides to H, and optante 2 with zero ISS, recolhimento 0 and
+                // that, optante 1 overrides to H, and optante 2 with zero ISS, recolhimento A and
                 // zero alíquota overrides to C. Later rules win over earlier ones.
                 if (valoresOrig.ValorIss == 0 && dest_RPS[i].TipoRecolhimento == tpTipoRecolhimento.A)
                     dest_RPS[i].Tributacao = tpTributacao.T;
@@ -968,7 +968,7 @@ namespace plugins
 				}
 				
 				if (DeclaracaoPrestacaoServicoLin.OptanteSimplesNacional == 2)              
-                if (valoresOrig.ValorIss == 0 && dest_RPS[i].TipoRecolhimento == 0 && valoresOrig.Aliquota == 0)
+                if (valoresOrig.ValorIss == 0 && dest_RPS[i].TipoRecolhimento == tpTipoRecolhimento.A && valoresOrig.Aliquota == 0)
                     dest_RPS[i].Tributacao = tpTributacao.C;   
 
                 dest_RPS[i].ValorPIS = Convert.ToDecimal(valoresOrig.ValorPis.ToString("n2"));
