@@ -418,12 +418,12 @@ namespace plugins
                         string nroRPS = "";
                         string compNfse = MontaCompNfse(xnNfse, ref serieRPS, ref nroRPS);
                         respfinal = respfinal + compNfse;
-                        string respostaConsultaNFSe2 = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n" + compNfse + "\n</ConsultarNfseRpsResposta>";
+                        string respostaConsultaNfseRps = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<ConsultarNfseRpsResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n" + compNfse + "\n</ConsultarNfseRpsResposta>";
                         // Each NFS-e is cached twice: by cnpj.serie.rps for RPS lookups, and by
                         // cnpj.numeroNFe for number lookups and for cancellation, which reads
                         // CodigoVerificacao from that file.
                         string chavedsf = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "." + serieRPS + "." + nroRPS;	                
-                        GravaRetornoConsulta(respostaConsultaNFSe2, chavedsf);
+                        GravaRetornoConsulta(respostaConsultaNfseRps, chavedsf);
                         
                         chavedsf = envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item + "."+sNumeroNota;
                         string respostaConsultaNfseFaixa = "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<ConsultarNfseFaixaResposta xmlns=\"http://www.abrasf.org.br/nfse.xsd\">\n<ListaNfse>\n" + compNfse + "\n</ListaNfse>\n</ConsultarNfseFaixaResposta>";
@@ -1402,7 +1402,7 @@ namespace plugins
                 // (15), deductions total (15), activity code padded to 10 digits, and tomador
                 // CPF/CNPJ padded to 14 digits. Changing any width, the order or the enum text
                 // changes the hash.
-                String str2 = rps.InscricaoMunicipalPrestador.PadLeft(11, '0') + 
+                String dadosAssinatura = rps.InscricaoMunicipalPrestador.PadLeft(11, '0') + 
                     rps.SerieRPS.ToString().PadRight(5, ' ') +
                     rps.NumeroRPS.ToString("000000000000") +
                     rps.DataEmissaoRPS.ToString("yyyyMMdd") + 
@@ -1416,12 +1416,12 @@ namespace plugins
                     rps.CPFCNPJTomador.PadLeft(14, '0');
                 
                 
-                Log.WriteLine("Dados para Assinatura:" + str2);
+                Log.WriteLine("Dados para Assinatura:" + dadosAssinatura);
                 
                 SHA1 sha1 = new SHA1CryptoServiceProvider();
                 // Encoding.Default is the machine's ANSI code page. Any accented character in the
                 // input therefore hashes differently on machines with different code pages.
-                byte[] data = Encoding.Default.GetBytes(str2);
+                byte[] data = Encoding.Default.GetBytes(dadosAssinatura);
                 byte[] result = sha1.ComputeHash(data);
                 foreach (byte b in result)
                 {
